@@ -3,6 +3,8 @@ namespace BRABEVIO.Database
 	using System.Data;
 	using System.Data.Common;
 
+	public delegate void DbRowUpdatedEventHandler(object sender, DbRowUpdatedEventArgs e);
+
 	/// <summary>
 	/// Narrows Command to this library's DbCommand; the cast throws if the event was raised with
 	/// some other command type.

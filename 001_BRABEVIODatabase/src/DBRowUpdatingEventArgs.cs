@@ -3,6 +3,8 @@ namespace BRABEVIO.Database
 	using System.Data;
 	using System.Data.Common;
 
+	public delegate void DbRowUpdatingEventHandler(object sender, DbRowUpdatingEventArgs e);
+
 	public sealed class DbRowUpdatingEventArgs: RowUpdatingEventArgs
 	{
 		public DbRowUpdatingEventArgs(System.Data.DataRow row, System.Data.IDbCommand command, System.Data.StatementType statementType, System.Data.Common.DataTableMapping tableMapping): base(row, command, statementType, tableMapping)

@@ -11,7 +11,7 @@ namespace BRABEVIO.Database
 	/// Adapter typed to the neutral DbCommand wrapper. Its command properties hide the base-class
 	/// properties and keep their own fields.
 	/// </summary>
-	public sealed class DbDataAdapter : System.Data.Common.DbDataAdapter, IDbDataAdapter
+	public sealed class DbDataAdapter : System.Data.Common.DbDataAdapter, IDbDataAdapter, ICloneable
 	{
 		#region Private Variables
 		private DbCommand _cmdDelete;

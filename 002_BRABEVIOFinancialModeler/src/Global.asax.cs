@@ -22,7 +22,7 @@ namespace BRABEVIO.FinancialModeler {
 		
 		protected void Application_Start(Object sender, EventArgs e)
 		{
-
+			Application["DBconn"] = System.Configuration.ConfigurationManager.AppSettings["DBconn"];
 		}
  
 		protected void Session_Start(Object sender, EventArgs e)

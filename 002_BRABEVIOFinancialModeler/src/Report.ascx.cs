@@ -195,9 +195,9 @@ SELECT
 			// get the data for the report
 			DbParameter[] sqlparams = new DbParameter[]
 				{
-					new DbParameter("@DateStart", DbTypes.DBDATE,this.startDate.Value),
-					new DbParameter("@DateEnd", DbTypes.DBDATE, this.endDate.Value),
-					new DbParameter("@AccountLength", DbTypes.INTEGER, this.accountLength.Value)
+					new DbParameter("@DateStart", DbTypes.DateTime,this.startDate.Value),
+					new DbParameter("@DateEnd", DbTypes.DateTime, this.endDate.Value),
+					new DbParameter("@AccountLength", DbTypes.Int32, this.accountLength.Value)
 				};
 
 			
