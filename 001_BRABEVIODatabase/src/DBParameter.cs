@@ -179,10 +179,10 @@ namespace BRABEVIO.Database
 					return DbTypes.Binary;
 				case DbType.SByte:
 					return DbTypes.SByte;
-				// Single maps to Int16 here, while GetDbType maps Int8 to Single; the two tables
+				// Single maps to Float here, while GetDbType maps Int8 to Single; the two tables
 				// are not inverses of each other.
 				case DbType.Single:
-					return DbTypes.Int16;
+					return DbTypes.Float;
 				case DbType.String:
 					return DbTypes.NVarChar;
 				case DbType.StringFixedLength:
