@@ -54,8 +54,9 @@ namespace BRABEVIO.Database
 		}
 
 		/// <summary>
-		/// Rollback is attempted even after Commit, and any rollback exception propagates before
-		/// the transaction is disposed or the connection closed.
+		/// Rollback is attempted only while the provider transaction is still pending (its
+		/// Connection is null once committed or rolled back), and any rollback exception propagates
+		/// before the transaction is disposed or the connection closed.
 		/// </summary>
 		private void Dispose(bool disposing) 
 		{
@@ -63,19 +64,13 @@ namespace BRABEVIO.Database
 			{
 				if (this._transaction != null) 
 				{
-					try 
+					if (this._transaction.Connection != null) 
 					{
 						this.Rollback();
-					} 
-					catch 
-					{
-						throw;
 					}
+					this._transaction.Dispose();
+					this._transaction = null;
 				}
-
-				// This runs unguarded, so a second Dispose call throws NullReferenceException.
-				this._transaction.Dispose();
-				this._transaction = null;
 				
 				if (this._connection != null) 
 				{

@@ -163,7 +163,7 @@ namespace BRABEVIO.Database {
 			if (_connection.Type == DbConnectionTypes.Oracle) {
 				CommandText = Regex.Replace(CommandText ,"@",":",RegexOptions.Compiled);
 				CommandText = Regex.Replace(CommandText , @"substring\s*\(","substr(",RegexOptions.IgnoreCase | RegexOptions.Compiled);
-				CommandText = Regex.Replace(CommandText , @"length\s*\(","len(",RegexOptions.IgnoreCase | RegexOptions.Compiled);
+				CommandText = Regex.Replace(CommandText , @"\blen\s*\(","length(",RegexOptions.IgnoreCase | RegexOptions.Compiled);
                 return;
  			}
             
@@ -171,7 +171,7 @@ namespace BRABEVIO.Database {
             {
                 CommandText = Regex.Replace(CommandText ,"@","",RegexOptions.Compiled);
 				CommandText = Regex.Replace(CommandText , @"substring\s*\(","substr(",RegexOptions.IgnoreCase | RegexOptions.Compiled);
-				CommandText = Regex.Replace(CommandText , @"length\s*\(","len(",RegexOptions.IgnoreCase | RegexOptions.Compiled);
+				CommandText = Regex.Replace(CommandText , @"\blen\s*\(","length(",RegexOptions.IgnoreCase | RegexOptions.Compiled);
             }
 		}
 
@@ -280,7 +280,7 @@ namespace BRABEVIO.Database {
 			}
 			set {
 				_transaction = value;
-				_command.Transaction = _transaction._transaction;
+				_command.Transaction = _transaction == null ? null : _transaction._transaction;
 			}
 		}
 		IDbTransaction IDbCommand.Transaction {

@@ -205,11 +205,15 @@ namespace BRABEVIO.Database
 		}
 
 		/// <summary>
-		/// Unlike insert and update, no delete command is created when the adapter has none, so the
-		/// copy needs DeleteCommand to be set already.
+		/// As for insert and update, a missing delete command is created on the select command's
+		/// connection.
 		/// </summary>
 		private void SetDeleteCommand()
 		{
+			if (_adapter != null && _adapter.DeleteCommand == null)
+			{
+				_adapter.DeleteCommand = _adapter.SelectCommand.Connection.CreateCommand();
+			}
 			if (_sqlBuilder != null)
 			{
 				SqlCommand c = _sqlBuilder.GetDeleteCommand();

@@ -182,9 +182,12 @@ namespace IBM.Data.DB2
 			_connection = connection;
 		}
 
+		/// <summary>
+		/// Null once the transaction is committed or rolled back.
+		/// </summary>
 		protected override DbConnection DbConnection
 		{
-			get { return _connection; }
+			get { return _transaction.Connection == null ? null : _connection; }
 		}
 
 		public override IsolationLevel IsolationLevel

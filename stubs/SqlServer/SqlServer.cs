@@ -404,7 +404,7 @@ public class Session
 					{
 						if (reader.FieldCount > 0)
 						{
-							long rows = new Result(reader, fmtOnly || browse).Write(_w, browse);
+							long rows = new Result(reader, fmtOnly || browse).Write(_w, browse, fmtOnly);
 							Done(inner, (ushort)(MORE | COUNT), 0xC1, rows);
 						}
 					} while (reader.NextResult());
@@ -650,7 +650,7 @@ public class Result
 		return k < 0 ? Types.Length - 1 : k;
 	}
 
-	public long Write(BinaryWriter w, bool browse)
+	public long Write(BinaryWriter w, bool browse, bool fmtOnly)
 	{
 		int n = _types.Length;
 		w.Write((byte)0x81);
@@ -658,9 +658,12 @@ public class Result
 		for (int i = 0; i < n; i++)
 		{
 			int k = Kind(i);
+			// Columns are nullable but where a schema request is told otherwise: SqlClient reads
+			// the values of a column that is not nullable as fixed-length.
 			bool identity = _schema != null && _schema[i].IsAutoIncrement == true;
+			bool notNull = fmtOnly && _schema[i].AllowDBNull == false;
 			w.Write(0);
-			w.Write((ushort)(0x0001 | 0x0004 | (identity ? 0x0010 : 0)));
+			w.Write((ushort)((notNull ? 0 : 0x0001) | 0x0008 | (identity ? 0x0010 : 0)));
 			w.Write(TdsTypes[k]);
 			if (TdsTypes[k] == 0xA5 || TdsTypes[k] == 0xE7)
 			{

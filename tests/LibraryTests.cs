@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using BRABEVIO.Database;
+using Xunit;
+
+namespace BRABEVIO.Tests
+{
+	public class LibraryTests
+	{
+		public LibraryTests()
+		{
+			Db.Execute("delete from BRABEVIORate where RateTable = 'LIBTEST'");
+			Db.Execute("insert into BRABEVIORate (RateTable, RateCode, Description, RateValue) values ('LIBTEST', 'R1', 'Desk', 2.5)");
+		}
+
+		[Fact]
+		public void ReaderScalarAndNonQueryTakeParameters()
+		{
+			using (DbConnection c = new DbConnection(Db.SqlServer))
+			{
+				c.Open();
+				DbCommand insert = new DbCommand("insert into BRABEVIORate (RateTable, RateCode, Description, RateValue) values ('LIBTEST', @code, @description, @value)", c);
+				insert.Parameters.Add("@code", DbTypes.VarChar, "R2");
+				insert.Parameters.Add("@description", "Chair");
+				insert.Parameters.Add(new DbParameter("@value", 0.75f));
+				Assert.Equal(1, insert.ExecuteNonQuery());
+				DbCommand count = new DbCommand("select count(*) from BRABEVIORate where RateTable = @table", c);
+				count.Parameters.Add("@table", DbTypes.NVarChar, "LIBTEST");
+				Assert.Equal(2L, Convert.ToInt64(count.ExecuteScalar()));
+				DbCommand select = new DbCommand("select RateCode, Description, RateValue from BRABEVIORate where RateTable = 'LIBTEST' and RateValue < @max", c);
+				select.Parameters.Add("@max", DbTypes.Decimal, 1m);
+				DbDataReader r = select.ExecuteReader();
+				Assert.True(r.Read());
+				Assert.Equal("R2", r.GetString(0).Trim());
+				Assert.Equal("Chair", r.GetString(1));
+				Assert.Equal(0.75m, r.GetDecimal(2));
+				Assert.False(r.Read());
+				r.Close();
+			}
+		}
+
+		[Fact]
+		public void TransactionIsRolledBackOrCommitted()
+		{
+			using (DbConnection c = new DbConnection(Db.SqlServer))
+			{
+				c.Open();
+				DbTransaction t = c.BeginTransaction();
+				Assert.Equal(1, new DbCommand("update BRABEVIORate set RateValue = 7 where RateTable = 'LIBTEST'", c, t).ExecuteNonQuery());
+				t.Rollback();
+				Assert.Equal(2.5m, Db.Scalar("select RateValue from BRABEVIORate where RateTable = 'LIBTEST'"));
+				using (t = c.BeginTransaction())
+				{
+					new DbCommand("update BRABEVIORate set RateValue = 7 where RateTable = 'LIBTEST'", c, t).ExecuteNonQuery();
+					t.Commit();
+				}
+				t.Dispose();
+				Assert.Equal(7m, Db.Scalar("select RateValue from BRABEVIORate where RateTable = 'LIBTEST'"));
+			}
+		}
+
+		[Fact]
+		public void InfoMessageRelaysServerNotice()
+		{
+			List<DbError> errors = new List<DbError>();
+			using (DbConnection c = new DbConnection(Db.SqlServer))
+			{
+				c.InfoMessage += delegate(object sender, DbInfoMessageEventArgs e) { errors.AddRange(e.Errors); };
+				c.Open();
+				new DbCommand("do $$ begin raise notice 'rates are old'; end $$", c).ExecuteNonQuery();
+			}
+			Assert.Equal("rates are old", Assert.Single(errors).Message);
+		}
+
+		[Fact]
+		public void AdapterUpdateWritesRowsWithBuilderCommands()
+		{
+			Db.Execute("delete from BRABEVIOClient where AccountCode like 'LIBTEST%'");
+			Db.Execute("insert into BRABEVIOClient values ('LIBTEST1', 'Old name')");
+			using (DbConnection c = new DbConnection(Db.SqlServer))
+			{
+				DbDataAdapter adapter = new DbDataAdapter("select AccountCode, AccountName from BRABEVIOClient where AccountCode like 'LIBTEST%'", c);
+				DbCommandBuilder builder = new DbCommandBuilder(adapter);
+				Assert.Contains("INSERT", builder.GetInsertCommand().CommandText);
+				Assert.Contains("UPDATE", builder.GetUpdateCommand().CommandText);
+				Assert.Contains("DELETE", builder.GetDeleteCommand().CommandText);
+				List<string> events = new List<string>();
+				adapter.RowUpdating += delegate(object sender, DbRowUpdatingEventArgs e) { events.Add("updating " + e.StatementType); };
+				adapter.RowUpdated += delegate(object sender, DbRowUpdatedEventArgs e) { events.Add("updated " + e.StatementType + " " + e.RecordsAffected); };
+				DataSet ds = new DataSet();
+				Assert.Equal(1, adapter.Fill(ds));
+				DataTable table = ds.Tables[0];
+				table.Rows[0]["AccountName"] = "New name";
+				table.Rows.Add("LIBTEST2", "Added");
+				Assert.Equal(2, adapter.Update(ds));
+				table.Rows[1].Delete();
+				Assert.Equal(1, adapter.Update(ds));
+				Assert.Equal(new[] { "updating Update", "updated Update 1", "updating Insert", "updated Insert 1", "updating Delete", "updated Delete 1" }, events);
+			}
+			Assert.Equal("New name", Db.Scalar("select string_agg(AccountName, ',') from BRABEVIOClient where AccountCode like 'LIBTEST%'"));
+		}
+
+		[Fact]
+		public void CloneOfCommandWithoutTransactionRuns()
+		{
+			using (DbConnection c = new DbConnection(Db.SqlServer))
+			{
+				c.Open();
+				DbCommand command = new DbCommand("select Description from BRABEVIORate where RateTable = @table", c);
+				command.Parameters.Add("@table", "LIBTEST");
+				Assert.Equal("Desk", ((DbCommand)command.Clone()).ExecuteScalar());
+			}
+		}
+
+		[Fact]
+		public void DB2ConnectionRunsThroughTheStub()
+		{
+			List<DbError> errors = new List<DbError>();
+			using (DbConnection c = new DbConnection(Db.DB2))
+			{
+				c.InfoMessage += delegate(object sender, DbInfoMessageEventArgs e) { errors.AddRange(e.Errors); };
+				c.Open();
+				DbCommand command = new DbCommand("select len(Description) from BRABEVIORate where RateTable = @ratetable and RateValue = @value", c);
+				command.Parameters.Add("@ratetable", DbTypes.VarChar, "LIBTEST");
+				command.Parameters.Add("@value", 2.5m);
+				Assert.Equal(4, Convert.ToInt32(command.ExecuteScalar()));
+				new DbCommand("do $$ begin raise notice 'from db2'; end $$", c).ExecuteNonQuery();
+			}
+			Assert.Equal("from db2", Assert.Single(errors).Message);
+		}
+
+		[Fact]
+		public void OracleTextAndParametersAreRewritten()
+		{
+			DbConnection c = new DbConnection("type=Oracle;server=ORCL;userid=scott;password=tiger;schema=");
+			DbCommand command = new DbCommand("select substring(Description, 1, 2), len(Description) from BRABEVIORate where RateCode = @code", c);
+			command.Parameters.Add("@code", DbTypes.Int32, 5);
+			// No Oracle server: the text and the parameters are rewritten before the closed
+			// connection is refused.
+			Assert.Throws<InvalidOperationException>(() => command.ExecuteNonQuery());
+			Assert.Equal("select substr(Description, 1, 2), length(Description) from BRABEVIORate where RateCode = :code", command.CommandText);
+			DbCommandBuilder.DeriveParameters(command);
+			Assert.Equal(":code", command.Parameters[0].ParameterName);
+			Assert.Equal(DbTypes.Int32, command.Parameters[0].DbTypes);
+		}
+	}
+}
