@@ -82,7 +82,7 @@ namespace BRABEVIO.FinancialModeler {
 				"AND U.Password = @password";
 			DbParameter[] parameters = new DbParameter[2] {
 															  new DbParameter("@userid",DbTypes.NVarChar,userid.ToUpper()),
-															  new DbParameter("@password",DbTypes.NChar,4,Hash.HashPJW(password))
+															  new DbParameter("@password",DbTypes.Int32,4,Hash.HashPJW(password))
 														  };
 			DbDataReader reader = DbHelper.ExecuteReader(ConnectionString,CommandType.Text,queryString,parameters);
 			
