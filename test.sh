@@ -3,6 +3,6 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build BRABEVIO.slnx
-./start-database.sh
+./start.sh
 cd tests/bin/Debug/net48
 MONO_IOMAP=all mono xunit.console.exe Tests.dll

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" Inherits="BRABEVIO.FinancialModeler.Report" %>
+<%@ Control Language="C#" AutoEventWireup="false" Inherits="BRABEVIO.FinancialModeler.Report" %>
 <input type="hidden" id="newRates" runat="server" />
 <input type="hidden" id="accountLength" runat="server" />
 <input type="hidden" id="orderBy" runat="server" />

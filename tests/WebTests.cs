@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using Xunit;
 
@@ -196,6 +198,55 @@ namespace BRABEVIO.Tests
 			Assert.Equal("Standard", doc.GetElementsByTagName("GetAccountCodeStructureResult", Ns)[0]["Name"].InnerText);
 			Assert.Equal(new[] { "Division", "Department" }, Values(doc, "Description"));
 			Assert.Equal(new[] { "1", "3" }, Values(doc, "StartPosition"));
+		}
+
+		/// <summary>
+		/// Gets the report page, then posts its form back with the report's parameters.
+		/// </summary>
+		static string PostReport(WebClient client, string orderBy, string accept)
+		{
+			string page = client.DownloadString(Site + "Report.aspx");
+			Assert.Contains("id=\"reportId\" value=\"Report\"", page);
+			NameValueCollection form = new NameValueCollection();
+			foreach (string field in new[] { "__VIEWSTATE", "__EVENTVALIDATION" })
+			{
+				form[field] = Regex.Match(page, "id=\"" + field + "\" value=\"([^\"]*)\"").Groups[1].Value;
+			}
+			form["Report$newRates"] = "WR1\t4";
+			form["Report$accountLength"] = "4";
+			form["Report$orderBy"] = orderBy;
+			form["Report$startDate"] = "2026-01-01";
+			form["Report$endDate"] = "2026-01-31";
+			client.Headers["Accept"] = accept;
+			return Encoding.UTF8.GetString(client.UploadValues(Site + "Report.aspx", form));
+		}
+
+		[Fact]
+		public void ReportPostbackBuildsTheCostComparisonTable()
+		{
+			using (WebClient client = new WebClient())
+			{
+				string html = PostReport(client, "account", "text/html");
+				Assert.Contains("Cost Comparison by Account", html);
+				string[] rows = Regex.Matches(html, "<tr class=\"([^\"]*)\">(.*?)</tr>", RegexOptions.Singleline).Cast<Match>().Select(m => m.Groups[1].Value + ": " + string.Join(" ", Regex.Matches(m.Groups[2].Value, "<td[^>]*>([^<]*)</td>").Cast<Match>().Select(c => c.Groups[1].Value))).ToArray();
+				Assert.Equal(new[] { "alt-item-row: 0101 WR1 1000 2 4", "item-row: 0101 WR2 5 15 15", "total-row: 0101  1005 17 19", "alt-item-row: 0202 WR1 2000 4 8", "total-row: 0202  2000 4 8", "grand-total-row: Grand Total  3005 21 27" }, rows);
+				Assert.Contains("x:fmla=\"=SUBTOTAL(9,C5:C6)\"", html);
+				Assert.Contains("x:fmla=\"=SUBTOTAL(9,E8:E8)\"", html);
+				Assert.Contains("x:fmla=\"=SUBTOTAL(9,D5:D8)\"", html);
+			}
+		}
+
+		[Fact]
+		public void ReportIsAnExcelDownloadWhenAccepted()
+		{
+			using (WebClient client = new WebClient())
+			{
+				string html = PostReport(client, "ratecode", "application/vnd.ms-excel");
+				Assert.Equal("application/ms-excel", client.ResponseHeaders["Content-Type"]);
+				Assert.Matches("^inline;filename=BRABEVIO_WorkBook[0-9a-f-]{36}\\.xls$", client.ResponseHeaders["Content-Disposition"]);
+				Assert.Contains("Cost Comparison by Resource", html);
+				Assert.Contains("x:fmla=\"=SUBTOTAL(9,C5:C6)\" style=\"mso-number-format:\\#0\\.00;\">3000<", html);
+			}
 		}
 	}
 }
