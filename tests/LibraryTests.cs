@@ -121,7 +121,9 @@ namespace BRABEVIO.Tests
 			{
 				c.InfoMessage += delegate(object sender, DbInfoMessageEventArgs e) { errors.AddRange(e.Errors); };
 				c.Open();
-				DbCommand command = new DbCommand("select len(Description) from BRABEVIORate where RateTable = @ratetable and RateValue = @value", c);
+				// A command made without a connection is a SQL Server command until it is given one.
+				DbCommand command = new DbCommand("select len(Description) from BRABEVIORate where RateTable = @ratetable and RateValue = @value");
+				command.Connection = c;
 				command.Parameters.Add("@ratetable", DbTypes.VarChar, "LIBTEST");
 				command.Parameters.Add("@value", 2.5m);
 				Assert.Equal(4, Convert.ToInt32(command.ExecuteScalar()));
