@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -544,14 +543,11 @@ public class Reader
 			}
 			default:
 			{
-				Byte();
+				// A NULL still sets the type, from the type's maximum length.
+				byte max = Byte();
 				byte length = Byte();
-				byte[] b = Bytes(length);
-				value = length == 0 ? null : Fixed(type, b, p);
-				if (length == 0)
-				{
-					Fixed(type, new byte[16], p);
-				}
+				object fixedValue = Fixed(type, length == 0 ? new byte[max] : Bytes(length), p);
+				value = length == 0 ? null : fixedValue;
 				break;
 			}
 		}
