@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using BRABEVIO.Database;
 using Xunit;
 
@@ -76,11 +77,11 @@ namespace BRABEVIO.Tests
 		[Fact]
 		public void AdapterUpdateWritesRowsWithBuilderCommands()
 		{
-			Db.Execute("delete from BRABEVIOClient where AccountCode like 'LIBTEST%'");
-			Db.Execute("insert into BRABEVIOClient values ('LIBTEST1', 'Old name')");
+			Db.Execute("delete from BRABEVIORate where RateTable = 'LIBTEST'");
+			Db.Execute("insert into BRABEVIORate values ('LIBTEST', 'CPU', 'Processor hours', 2.5, 'H'), ('LIBTEST', 'PRINT', 'Printed pages', null, null)");
 			using (DbConnection c = new DbConnection(Db.SqlServer))
 			{
-				DbDataAdapter adapter = new DbDataAdapter("select AccountCode, AccountName from BRABEVIOClient where AccountCode like 'LIBTEST%'", c);
+				DbDataAdapter adapter = new DbDataAdapter("select RateTable, RateCode, Description, RateValue, RateValue2 from BRABEVIORate where RateTable = 'LIBTEST' order by RateCode", c);
 				DbCommandBuilder builder = new DbCommandBuilder(adapter);
 				Assert.Contains("INSERT", builder.GetInsertCommand().CommandText);
 				Assert.Contains("UPDATE", builder.GetUpdateCommand().CommandText);
@@ -89,16 +90,23 @@ namespace BRABEVIO.Tests
 				adapter.RowUpdating += delegate(object sender, DbRowUpdatingEventArgs e) { events.Add("updating " + e.StatementType); };
 				adapter.RowUpdated += delegate(object sender, DbRowUpdatedEventArgs e) { events.Add("updated " + e.StatementType + " " + e.RecordsAffected); };
 				DataSet ds = new DataSet();
-				Assert.Equal(1, adapter.Fill(ds));
+				Assert.Equal(2, adapter.Fill(ds));
 				DataTable table = ds.Tables[0];
-				table.Rows[0]["AccountName"] = "New name";
-				table.Rows.Add("LIBTEST2", "Added");
-				Assert.Equal(2, adapter.Update(ds));
-				table.Rows[1].Delete();
-				Assert.Equal(1, adapter.Update(ds));
-				Assert.Equal(new[] { "updating Update", "updated Update 1", "updating Insert", "updated Insert 1", "updating Delete", "updated Delete 1" }, events);
+				foreach (DataRow row in table.Rows)
+				{
+					row["Description"] = "New " + row["Description"];
+				}
+				table.Rows.Add("LIBTEST", "DISK", "Disk", 1, null);
+				Assert.Equal(3, adapter.Update(ds));
+				Assert.Equal("New Processor hours,New Printed pages,Disk", Db.Scalar("select string_agg(Description, ',' order by Description desc) from BRABEVIORate where RateTable = 'LIBTEST'"));
+				foreach (DataRow row in table.Rows)
+				{
+					row.Delete();
+				}
+				Assert.Equal(3, adapter.Update(ds));
+				Assert.Equal(new[] { "Update", "Update", "Insert", "Delete", "Delete", "Delete" }.SelectMany(t => new[] { "updating " + t, "updated " + t + " 1" }), events);
 			}
-			Assert.Equal("New name", Db.Scalar("select string_agg(AccountName, ',') from BRABEVIOClient where AccountCode like 'LIBTEST%'"));
+			Assert.Equal(0L, Db.Scalar("select count(*) from BRABEVIORate where RateTable = 'LIBTEST'"));
 		}
 
 		[Fact]

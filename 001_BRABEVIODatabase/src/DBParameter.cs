@@ -22,6 +22,7 @@ namespace BRABEVIO.Database
 		private string _sourceColumn;
 		private DataRowVersion _sourceVersion;
 		private object _value;
+		private bool _sourceColumnNullMapping;
 
 		
 		
@@ -32,6 +33,8 @@ namespace BRABEVIO.Database
 		/// </summary>
 		internal IDbDataParameter GetBaseParameter(DbConnectionTypes connectionType) 
 		{
+			// A command builder's null-check parameter carries 1 when the column's value is null.
+			object value = _sourceColumnNullMapping ? (object)(_value == null || _value == DBNull.Value ? 1 : 0) : _value;
 			if (connectionType == DbConnectionTypes.SqlServer)
 			{
 				// Type mapping happens here, so a DbTypes value with no case for the target
@@ -40,14 +43,14 @@ namespace BRABEVIO.Database
 				return new SqlParameter(CleanParameterName(_parameterName, connectionType),
 					GetSqlType(_type), _size,
 					_direction, _isNullable, _precision, _scale,
-					_sourceColumn, _sourceVersion, _value);
+					_sourceColumn, _sourceVersion, value);
 			}
 			else if (connectionType == DbConnectionTypes.Oracle)
 			{
 				return new OracleParameter(CleanParameterName(_parameterName, connectionType), 
 					GetOracleType(_type), _size,
 					_direction, _isNullable, _precision, _scale,
-					_sourceColumn, _sourceVersion, _value);
+					_sourceColumn, _sourceVersion, value);
 			}
 			else if (connectionType == DbConnectionTypes.DB2)
 			{
@@ -55,7 +58,7 @@ namespace BRABEVIO.Database
 				return new DB2Parameter(CleanParameterName(_parameterName, connectionType),
 					GetDB2Type(_type), _size,
 					_direction, _isNullable, _precision, _scale,
-					_sourceColumn, _sourceVersion, _value);
+					_sourceColumn, _sourceVersion, value);
 			}
 				
 			return null;
@@ -533,6 +536,12 @@ namespace BRABEVIO.Database
 			set { this._size = value; }
 		}
 
+		public bool SourceColumnNullMapping
+		{
+			get { return this._sourceColumnNullMapping; }
+			set { this._sourceColumnNullMapping = value; }
+		}
+
 		#region ICloneable Members
 
 		/// <summary>
@@ -540,9 +549,11 @@ namespace BRABEVIO.Database
 		/// </summary>
 		public object Clone() 
 		{
-			return new DbParameter(this._parameterName, this._type, this._size,
+			DbParameter p = new DbParameter(this._parameterName, this._type, this._size,
 				this._direction, this._isNullable, this._precision, this._scale,
 				this._sourceColumn, this._sourceVersion, this._value);
+			p._sourceColumnNullMapping = this._sourceColumnNullMapping;
+			return p;
 
 		}
 

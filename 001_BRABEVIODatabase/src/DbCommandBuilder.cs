@@ -58,6 +58,7 @@ namespace BRABEVIO.Database
 				newParameter.Scale = p.Scale;
 				newParameter.SourceColumn = p.SourceColumn;
 				newParameter.SourceVersion = p.SourceVersion;
+				newParameter.SourceColumnNullMapping = p.SourceColumnNullMapping;
 				cmdTo.Parameters.Add(newParameter);
 			}
 		}
@@ -80,6 +81,7 @@ namespace BRABEVIO.Database
 				newParameter.Scale = p.Scale;
 				newParameter.SourceColumn = p.SourceColumn;
 				newParameter.SourceVersion = p.SourceVersion;
+				newParameter.SourceColumnNullMapping = p.SourceColumnNullMapping;
 				cmdTo.Parameters.Add(newParameter);
 			}
 		}
@@ -101,6 +103,7 @@ namespace BRABEVIO.Database
 				newParameter.Scale = p.Scale;
 				newParameter.SourceColumn = p.SourceColumn;
 				newParameter.SourceVersion = p.SourceVersion;
+				newParameter.SourceColumnNullMapping = p.SourceColumnNullMapping;
 				cmdTo.Parameters.Add(newParameter);
 			}
 		}
