@@ -383,14 +383,15 @@ public class Session
 	}
 
 	/// <summary>
-	/// Runs the text on PostgreSQL, with [name] quoting made PostgreSQL quoting, and writes each
-	/// result, the row counts and any error.
+	/// Runs the text on PostgreSQL, with [name] quoting made PostgreSQL quoting and len( made
+	/// length(, and writes each result, the row counts and any error.
 	/// </summary>
 	void Execute(string sql, List<NpgsqlParameter> parameters, bool rpc, bool fmtOnly, bool browse)
 	{
 		byte inner = rpc ? DONEINPROC : DONE;
 		ushort status = 0;
 		sql = Regex.Replace(sql, @"\[([^\]]+)\]", m => "\"" + m.Groups[1].Value.ToLower() + "\"");
+		sql = Regex.Replace(sql, @"\blen\(", "length(", RegexOptions.IgnoreCase);
 		try
 		{
 			using (NpgsqlCommand c = new NpgsqlCommand(sql, _pg))
@@ -516,7 +517,8 @@ public class Reader
 				ushort max = UInt16();
 				Bytes(5);
 				byte[] b = Variable(max);
-				p.NpgsqlDbType = NpgsqlDbType.Text;
+				// varchar, not text, so a char(n) column compares without its trailing blanks
+				p.NpgsqlDbType = NpgsqlDbType.Varchar;
 				value = b == null ? null : (type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.GetEncoding(1252)).GetString(b);
 				break;
 			}
