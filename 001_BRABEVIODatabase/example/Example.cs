@@ -6,13 +6,12 @@ namespace BRABEVIO.Database.Example
 {
 	/// <summary>
 	/// Does each job of the library once, as a caller would, and prints what came back.
-	/// Usage: Example.exe [neutral connection string]
 	/// </summary>
 	public class Example
 	{
-		public static void Main(string[] args)
+		public static void Main()
 		{
-			string connectionString = args.Length > 0 ? args[0] : "type=SqlServer;server=127.0.0.1,1433;userid=brabevio;password=brabevio;database=brabevio";
+			string connectionString = "type=SqlServer;server=127.0.0.1,1433;userid=brabevio;password=brabevio;database=brabevio";
 			using (DbConnection conn = new DbConnection(connectionString))
 			{
 				conn.InfoMessage += new DBInfoMessageHandler(Conn_InfoMessage);
