@@ -164,6 +164,8 @@ namespace BRABEVIO.Tests
 			Assert.Equal(new[] { "WR1", "WR2" }, Values(doc, "Code"));
 			Assert.Equal(new[] { 1000m, 5m }, Values(doc, "TotalUnits").Select(decimal.Parse));
 			Assert.Equal(new[] { "true", "false" }, Values(doc, "PerThousand"));
+			doc = Soap("GetRateCodeResources", "<rates>WR1\nWR2</rates><accounts>02</accounts><startDate>2026-02-01</startDate><endDate>2026-02-28</endDate>");
+			Assert.Equal(new[] { 0m, 0m }, Values(doc, "TotalUnits").Select(decimal.Parse));
 		}
 
 		[Fact]
@@ -203,7 +205,7 @@ namespace BRABEVIO.Tests
 		/// <summary>
 		/// Gets the report page, then posts its form back with the report's parameters.
 		/// </summary>
-		static string PostReport(WebClient client, string orderBy, string accept)
+		static string PostReport(WebClient client, string orderBy, string accept, string newRates = "WR1\t4")
 		{
 			string page = client.DownloadString(Site + "Report.aspx");
 			Assert.Contains("id=\"reportId\" value=\"Report\"", page);
@@ -212,13 +214,21 @@ namespace BRABEVIO.Tests
 			{
 				form[field] = Regex.Match(page, "id=\"" + field + "\" value=\"([^\"]*)\"").Groups[1].Value;
 			}
-			form["Report$newRates"] = "WR1\t4";
+			form["Report$newRates"] = newRates;
 			form["Report$accountLength"] = "4";
 			form["Report$orderBy"] = orderBy;
 			form["Report$startDate"] = "2026-01-01";
 			form["Report$endDate"] = "2026-01-31";
 			client.Headers["Accept"] = accept;
 			return Encoding.UTF8.GetString(client.UploadValues(Site + "Report.aspx", form));
+		}
+
+		/// <summary>
+		/// Each row of the report table as its class and the text of its cells.
+		/// </summary>
+		static string[] ReportRows(string html)
+		{
+			return Regex.Matches(html, "<tr class=\"([^\"]*)\">(.*?)</tr>", RegexOptions.Singleline).Cast<Match>().Select(m => m.Groups[1].Value + ": " + string.Join(" ", Regex.Matches(m.Groups[2].Value, "<td[^>]*>([^<]*)</td>").Cast<Match>().Select(c => c.Groups[1].Value))).ToArray();
 		}
 
 		[Fact]
@@ -228,11 +238,12 @@ namespace BRABEVIO.Tests
 			{
 				string html = PostReport(client, "account", "text/html");
 				Assert.Contains("Cost Comparison by Account", html);
-				string[] rows = Regex.Matches(html, "<tr class=\"([^\"]*)\">(.*?)</tr>", RegexOptions.Singleline).Cast<Match>().Select(m => m.Groups[1].Value + ": " + string.Join(" ", Regex.Matches(m.Groups[2].Value, "<td[^>]*>([^<]*)</td>").Cast<Match>().Select(c => c.Groups[1].Value))).ToArray();
+				string[] rows = ReportRows(html);
 				Assert.Equal(new[] { "alt-item-row: 0101 WR1 1000 2 4", "item-row: 0101 WR2 5 15 15", "total-row: 0101  1005 17 19", "alt-item-row: 0202 WR1 2000 4 8", "total-row: 0202  2000 4 8", "grand-total-row: Grand Total  3005 21 27" }, rows);
 				Assert.Contains("x:fmla=\"=SUBTOTAL(9,C5:C6)\"", html);
 				Assert.Contains("x:fmla=\"=SUBTOTAL(9,E8:E8)\"", html);
 				Assert.Contains("x:fmla=\"=SUBTOTAL(9,D5:D8)\"", html);
+				Assert.Equal(rows, ReportRows(PostReport(client, "account", "text/html", "WR1\t3\nWR1\t4\n")));
 			}
 		}
 

@@ -86,23 +86,29 @@ namespace BRABEVIO.FinancialModeler {
 														  };
 			DbDataReader reader = DbHelper.ExecuteReader(ConnectionString,CommandType.Text,queryString,parameters);
 			
-			// if we find a Userid in the database with that password
-			if (reader.Read()) 
+			try
 			{
-				try
+				// if we find a Userid in the database with that password
+				if (reader.Read()) 
 				{
-					user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["AllowFinModeler"].ToString().Equals("9"));
+					try
+					{
+						user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["AllowFinModeler"].ToString().Equals("9"));
+					}
+					catch (IndexOutOfRangeException)
+					{
+						user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["GroupType"].ToString().Equals("9"));
+					}
 				}
-				catch (IndexOutOfRangeException)
+				else 
 				{
-					user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["GroupType"].ToString().Equals("9"));
+					user = new BrabevioUser();
 				}
 			}
-			else 
+			finally
 			{
-				user = new BrabevioUser();
+				reader.Close();
 			}
-			reader.Close();	
 
 			return user;
 		}
@@ -138,23 +144,29 @@ namespace BRABEVIO.FinancialModeler {
 
 				DbDataReader reader = DbHelper.ExecuteReader(ConnectionString,CommandType.Text, queryString, parameters);
 			
-				// if we find a Userid in the database with that domain user name
-				if (reader.Read()) 
+				try
 				{
-					try
+					// if we find a Userid in the database with that domain user name
+					if (reader.Read()) 
 					{
-						user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["AllowFinModeler"].ToString().Equals("9"));
+						try
+						{
+							user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["AllowFinModeler"].ToString().Equals("9"));
+						}
+						catch (IndexOutOfRangeException)
+						{
+							user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["GroupType"].ToString().Equals("9"));
+						}
 					}
-					catch (IndexOutOfRangeException)
+					else 
 					{
-						user = new BrabevioUser(reader.GetString(0).Trim(), reader.GetString(1), reader["GroupType"].ToString().Equals("9"));
+						user = new BrabevioUser();
 					}
 				}
-				else 
+				finally
 				{
-					user = new BrabevioUser();
+					reader.Close();
 				}
-				reader.Close();
 				return user;
 			}
 
@@ -474,8 +486,8 @@ left outer join BRABEVIOSummary S
 on S.RateCode = R.RateCode
 and S.RateTable = R.RateTable
 and  S.EndDate Between @startdate and @enddate
-where R.RateCode in ({0})
 {1}
+where R.RateCode in ({0})
 group by R.RateCode", codestring, accountclause);
 			DbDataReader results = DbHelper.ExecuteReader(ConnectionString,CommandType.Text,query,parameters);
 
@@ -588,7 +600,7 @@ group by R.RateCode", codestring, accountclause);
 			bool success = false;
 			string[] temp = new string[2];
 			string updateQuery = "UPDATE BRABEVIORate SET RateValue = @rateValue WHERE RateTable = 'STANDARD' AND RateCode = @rateCode";
-			string[] rates = ratesString.Split('\n');
+			string[] rates = ratesString.Split(new char[] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
 			DbParameter[] parameters = new DbParameter[2]
 										{
 											new DbParameter("@rateCode",DbTypes.NVarChar), 
@@ -653,14 +665,20 @@ group by R.RateCode", codestring, accountclause);
 																	new DbParameter("@userid",DbTypes.NVarChar, userid.ToUpper())
 			                                              };
 			DbDataReader r = DbHelper.ExecuteReader(ConnectionString, CommandType.Text, strSQL, parameters);
-			while (r.Read()) {				
-				if (s.Name != r.GetString(0)) {
-					s.Name = r.GetString(0);
-				}
+			try
+			{
+				while (r.Read()) {				
+					if (s.Name != r.GetString(0)) {
+						s.Name = r.GetString(0);
+					}
 
-				s.Levels.Add(new AccountCodeStructureLevel(r.GetInt32(1), r.GetInt32(2),r.GetInt32(3),r.GetString(4)));
+					s.Levels.Add(new AccountCodeStructureLevel(r.GetInt32(1), r.GetInt32(2),r.GetInt32(3),r.GetString(4)));
+				}
 			}
-			r.Close();
+			finally
+			{
+				r.Close();
+			}
 			return s;
 		}
 

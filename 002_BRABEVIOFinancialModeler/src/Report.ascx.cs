@@ -63,15 +63,14 @@ namespace BRABEVIO.FinancialModeler
 
 				rates = new Hashtable();
 				string[] rateparts = new string[2];
-				string[] rs = this.newRates.Value.Split('\n');
+				string[] rs = this.newRates.Value.Split(new char[] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
 
 				foreach(string r in rs)
 				{
 					rateparts = r.Split('\t');
-					// Each line must look like "key<tab>rate". A line with no tab throws an index
-					// error, and a repeated key makes Hashtable.Add throw, so an empty newRates
-					// value also fails.
-					rates.Add(rateparts[0],rateparts[1]);
+					// Each line must look like "key<tab>rate". Empty lines are skipped, and a
+					// repeated key takes the rate of its last line.
+					rates[rateparts[0]] = rateparts[1];
 									
 				}
 
