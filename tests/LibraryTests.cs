@@ -29,8 +29,9 @@ namespace BRABEVIO.Tests
 				DbCommand count = new DbCommand("select count(*) from BRABEVIORate where RateTable = @table", c);
 				count.Parameters.Add("@table", DbTypes.NVarChar, "LIBTEST");
 				Assert.Equal(2L, Convert.ToInt64(count.ExecuteScalar()));
-				DbCommand select = new DbCommand("select RateCode, Description, RateValue from BRABEVIORate where RateTable = 'LIBTEST' and RateValue < @max", c);
+				DbCommand select = new DbCommand("select RateCode, Description, RateValue from BRABEVIORate where RateTable = 'LIBTEST' and RateValue < @max and RateValue > @min", c);
 				select.Parameters.Add("@max", DbTypes.Decimal, 1m);
+				select.Parameters.Add("@min", 0.5);
 				DbDataReader r = select.ExecuteReader();
 				Assert.True(r.Read());
 				Assert.Equal("R2", r.GetString(0).Trim());
@@ -53,11 +54,15 @@ namespace BRABEVIO.Tests
 				Assert.Equal(2.5m, Db.Scalar("select RateValue from BRABEVIORate where RateTable = 'LIBTEST'"));
 				using (t = c.BeginTransaction())
 				{
-					new DbCommand("update BRABEVIORate set RateValue = 7 where RateTable = 'LIBTEST'", c, t).ExecuteNonQuery();
+					using (DbCommand first = new DbCommand("update BRABEVIORate set RateValue = 7 where RateTable = 'LIBTEST'", c, t))
+					{
+						first.ExecuteNonQuery();
+					}
+					new DbCommand("update BRABEVIORate set Description = 'Table' where RateTable = 'LIBTEST'", c, t).ExecuteNonQuery();
 					t.Commit();
 				}
 				t.Dispose();
-				Assert.Equal(7m, Db.Scalar("select RateValue from BRABEVIORate where RateTable = 'LIBTEST'"));
+				Assert.Equal("Table 7", Db.Scalar("select Description || ' ' || RateValue::int from BRABEVIORate where RateTable = 'LIBTEST'"));
 			}
 		}
 
@@ -106,6 +111,7 @@ namespace BRABEVIO.Tests
 				Assert.Equal(3, adapter.Update(ds));
 				Assert.Equal(new[] { "Update", "Update", "Insert", "Delete", "Delete", "Delete" }.SelectMany(t => new[] { "updating " + t, "updated " + t + " 1" }), events);
 			}
+			new DbCommandBuilder().Dispose();
 			Assert.Equal(0L, Db.Scalar("select count(*) from BRABEVIORate where RateTable = 'LIBTEST'"));
 		}
 
@@ -130,10 +136,12 @@ namespace BRABEVIO.Tests
 				c.InfoMessage += delegate(object sender, DbInfoMessageEventArgs e) { errors.AddRange(e.Errors); };
 				c.Open();
 				// A command made without a connection is a SQL Server command until it is given one.
-				DbCommand command = new DbCommand("select len(Description) from BRABEVIORate where RateTable = @ratetable and RateValue = @value");
+				DbCommand command = new DbCommand("select len(Description) from BRABEVIORate where RateTable = @ratetable and RateValue = @value and Description = @description and RateValue < @max");
 				command.Connection = c;
 				command.Parameters.Add("@ratetable", DbTypes.VarChar, "LIBTEST");
 				command.Parameters.Add("@value", 2.5m);
+				command.Parameters.Add("@description", "Desk");
+				command.Parameters.Add("@max", 3.0);
 				Assert.Equal(4, Convert.ToInt32(command.ExecuteScalar()));
 				new DbCommand("do $$ begin raise notice 'from db2'; end $$", c).ExecuteNonQuery();
 			}
@@ -150,9 +158,24 @@ namespace BRABEVIO.Tests
 			// connection is refused.
 			Assert.Throws<InvalidOperationException>(() => command.ExecuteNonQuery());
 			Assert.Equal("select substr(Description, 1, 2), length(Description) from BRABEVIORate where RateCode = :code", command.CommandText);
-			DbCommandBuilder.DeriveParameters(command);
-			Assert.Equal(":code", command.Parameters[0].ParameterName);
-			Assert.Equal(DbTypes.Int32, command.Parameters[0].DbTypes);
+		}
+
+		[Fact]
+		public void DeriveParametersAsksTheDatabase()
+		{
+			using (DbConnection c = new DbConnection(Db.DB2))
+			{
+				c.Open();
+				DbCommand command = new DbCommand("make_date", c);
+				command.CommandType = CommandType.StoredProcedure;
+				DbCommandBuilder.DeriveParameters(command);
+				Assert.Equal(new[] { "year", "month", "day" }, command.Parameters.Cast<DbParameter>().Select(p => p.ParameterName));
+				Assert.Equal(DbTypes.Int32, command.Parameters[0].DbTypes);
+				command.Parameters[0].Value = 2026;
+				command.Parameters[1].Value = 12;
+				command.Parameters[2].Value = 14;
+				Assert.Equal(new DateTime(2026, 12, 14), command.ExecuteScalar());
+			}
 		}
 	}
 }

@@ -182,7 +182,7 @@ namespace BRABEVIO.Database
 					return DbTypes.Binary;
 				case DbType.SByte:
 					return DbTypes.SByte;
-				// Single maps to Float here, while GetDbType maps Int8 to Single; the two tables
+				// Single maps to Float here, while GetDbType maps Float to Decimal; the two tables
 				// are not inverses of each other.
 				case DbType.Single:
 					return DbTypes.Float;
@@ -217,7 +217,7 @@ namespace BRABEVIO.Database
 				case DbTypes.Binary:
 					return DbType.Binary;
 				case DbTypes.Bit:
-					return DbType.Byte;
+					return DbType.Boolean;
 				case DbTypes.Blob:
 					return DbType.Binary;
 				case DbTypes.Byte:
@@ -243,7 +243,7 @@ namespace BRABEVIO.Database
 				case DbTypes.Image:
 					return DbType.Object;
 				case DbTypes.Int8:
-					return DbType.Single;
+					return DbType.SByte;
 				case DbTypes.Int16:
 					return DbType.Int16;
 				case DbTypes.Int32:
@@ -325,7 +325,7 @@ namespace BRABEVIO.Database
 				case DbTypes.DateTime:
 					return OracleType.DateTime;
 				case DbTypes.Decimal:
-				// Decimal and Double both become OracleType.Double.
+					return OracleType.Number;
 				case DbTypes.Double:
 					return OracleType.Double;
 				case DbTypes.Float:
@@ -391,6 +391,8 @@ namespace BRABEVIO.Database
 					return SqlDbType.DateTime;
 				case DbTypes.Decimal:
 					return SqlDbType.Decimal;
+				case DbTypes.Double:
+					return SqlDbType.Float;
 				case DbTypes.Float:
 					return SqlDbType.Float;
 				case DbTypes.Image:
@@ -444,6 +446,8 @@ namespace BRABEVIO.Database
 					return DB2Type.Timestamp;
 				case DbTypes.Decimal:
 					return DB2Type.Decimal;
+				case DbTypes.Double:
+					return DB2Type.Double;
 				case DbTypes.Float:
 					return DB2Type.Float;
 				case DbTypes.Int16:
@@ -452,6 +456,8 @@ namespace BRABEVIO.Database
 					return DB2Type.Integer;
 				case DbTypes.Int64:
 					return DB2Type.BigInt;
+				case DbTypes.NVarChar:
+					return DB2Type.VarChar;
 				case DbTypes.Real:
 					return DB2Type.Real;
 				case DbTypes.Timestamp:

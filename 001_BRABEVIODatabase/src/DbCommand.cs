@@ -294,11 +294,8 @@ namespace BRABEVIO.Database {
 
 		/// <summary>This method releases all unmanaged and managed resources used by the object</summary>
 		protected override void Dispose(bool disposing) {
-			// This command owns the transaction it was given and disposes it together with the
-			// provider command.
+			// The transaction is left to its owner, as other commands may still run in it.
 			if(disposing) {
-				if(_transaction!=null)
-					_transaction.Dispose();
 				_command.Dispose();
 			}
 			base.Dispose(disposing);
@@ -308,8 +305,7 @@ namespace BRABEVIO.Database {
 		/// </summary>
 		/// <returns>An object that is a clone of this command object.</returns>
 		public object Clone() {
-			// The clone shares this command's connection and transaction, so disposing either
-			// command also disposes that shared transaction.
+			// The clone shares this command's connection and transaction.
 			DbCommand command = new DbCommand(_command.CommandText, _connection);
 			command.CommandTimeout = CommandTimeout;
 			command.CommandType = CommandType;

@@ -377,9 +377,11 @@ namespace BRABEVIO.Database
 				{
 					throw new InvalidOperationException("Invalid schema name.");
 				}
-				IDbCommand c = this.CreateCommand();
-				c.CommandText = string.Format("ALTER SESSION SET CURRENT_SCHEMA={0}", this.Schema);
-				c.ExecuteNonQuery();
+				using (IDbCommand c = this.CreateCommand())
+				{
+					c.CommandText = string.Format("ALTER SESSION SET CURRENT_SCHEMA={0}", this.Schema);
+					c.ExecuteNonQuery();
+				}
 			}
 		}
 		public void Close()

@@ -46,8 +46,7 @@ namespace BRABEVIO.Database
 		}
 
 		/// <summary>
-		/// Runs on the transaction's connection. The command is not disposed, as that would dispose
-		/// the caller's transaction.
+		/// Runs on the transaction's connection.
 		/// </summary>
 		public static int ExecuteNonQuery(DbTransaction transaction, CommandType commandType, string commandText, DbParameter[] commandParameters)
 		{

@@ -20,6 +20,7 @@ namespace IBM.Data.DB2
 		Blob,
 		Char,
 		Decimal,
+		Double,
 		Float,
 		Integer,
 		Real,
@@ -365,6 +366,8 @@ namespace IBM.Data.DB2
 			{
 				case DB2Type.Char:
 					return 0;
+				case DB2Type.Double:
+					return 5;
 				case DB2Type.VarBinary:
 				case DB2Type.Blob:
 					return 8;
@@ -534,6 +537,25 @@ namespace IBM.Data.DB2
 		public DB2CommandBuilder(DB2DataAdapter adapter)
 		{
 			DataAdapter = adapter;
+		}
+
+		/// <summary>
+		/// The parameters of the PostgreSQL function that the command names, as Npgsql finds them.
+		/// </summary>
+		public static void DeriveParameters(DB2Command command)
+		{
+			NpgsqlCommand c = new NpgsqlCommand(command.CommandText, ((DB2Connection)command.Connection)._connection);
+			c.CommandType = CommandType.StoredProcedure;
+			NpgsqlCommandBuilder.DeriveParameters(c);
+			command.Parameters.Clear();
+			foreach (NpgsqlParameter p in c.Parameters)
+			{
+				DB2Parameter parameter = new DB2Parameter();
+				parameter.ParameterName = p.ParameterName;
+				parameter.Direction = p.Direction;
+				parameter.DbType = p.DbType;
+				command.Parameters.Add(parameter);
+			}
 		}
 
 		public new DB2Command GetDeleteCommand()
