@@ -33,7 +33,7 @@ namespace OpenApplication
 
 			string vDir = this.Context.Parameters["TARGETVDIR"];
 
-			if(vDir == "")
+			if(vDir == null || vDir == "")
 			{
 				// Exception
 				throw new InstallException("Virtual Directory argument on specified");
@@ -66,7 +66,13 @@ namespace OpenApplication
 				{
 					ex.ToString();
 				}
+				finally
+				{
+					itemEntry.Dispose();
+					vroot.Dispose();
+				}
 			}
+			root.Dispose();
 
 			if(path == null)
 			{
