@@ -13,7 +13,7 @@ until su postgres -c "pg_isready -q"; do sleep 1; done
 if [ -z "$(su postgres -c "psql -tAc \"select 1 from pg_roles where rolname = '$user'\"")" ]; then
 	su postgres -c "psql -qc \"create role $user login password '$password'\""
 	su postgres -c "createdb -O $user $db"
-	PGPASSWORD=$password psql -q -h localhost -U "$user" -d "$db" -f 002_BRABEVIOFinancialModeler/App_Data/schema.sql
+	PGPASSWORD=$password psql -q -h localhost -U "$user" -d "$db" -f BRABEVIO.FinancialModeler/App_Data/schema.sql
 fi
 if ! (exec 3<> "/dev/tcp/127.0.0.1/$port") 2> /dev/null; then
 	nohup mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe "$port" > /tmp/sqlserver-stand-in.log 2>&1 &

@@ -9,7 +9,7 @@ fastcgi=${FASTCGI_PORT:-9000}
 ./start-database.sh
 export MONO_IOMAP=all
 if ! (exec 3<> "/dev/tcp/127.0.0.1/$fastcgi") 2> /dev/null; then
-	nohup fastcgi-mono-server4 /applications=/:"$PWD/002_BRABEVIOFinancialModeler" /socket=tcp:127.0.0.1:"$fastcgi" > /tmp/fastcgi-mono-server.log 2>&1 &
+	nohup fastcgi-mono-server4 /applications=/:"$PWD/BRABEVIO.FinancialModeler" /socket=tcp:127.0.0.1:"$fastcgi" > /tmp/fastcgi-mono-server.log 2>&1 &
 fi
 if ! (exec 3<> "/dev/tcp/127.0.0.1/$web") 2> /dev/null; then
 	sed -e "s/@WEB_PORT@/$web/; s/@FASTCGI_PORT@/$fastcgi/" nginx.conf > /tmp/brabevio-nginx.conf

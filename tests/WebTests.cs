@@ -104,7 +104,7 @@ namespace BRABEVIO.Tests
 
 		static string ModelPath(string id)
 		{
-			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "002_BRABEVIOFinancialModeler", "data", id + ".xml");
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "BRABEVIO.FinancialModeler", "data", id + ".xml");
 		}
 
 		[Fact]
