@@ -66,7 +66,7 @@ namespace BRABEVIO.Database
 			if (value != null && !(value is DbParameter))
 				throw new System.ArgumentException("Invalid object type.", "value");
 
-			this.InnerList.Add((DbParameter)value);
+			this.InnerList.Add(value);
 
 			return this.Count - 1;
 		}
@@ -132,7 +132,7 @@ namespace BRABEVIO.Database
 				// An index at or past the end appends, so the item lands at Count, not necessarily
 				// at the given index.
 				if (index >= this.InnerList.Count)
-					this.InnerList.Add((DbParameter)value);
+					this.InnerList.Add(value);
 				else
 					this.InnerList[index]= value;
 			}

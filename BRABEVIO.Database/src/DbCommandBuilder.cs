@@ -122,22 +122,16 @@ namespace BRABEVIO.Database
 			{
 				// The provider's builder derives the parameters on the underlying command, and the
 				// copy brings them onto this one.
-				SqlDataAdapter da = new SqlDataAdapter((SqlCommand)command._command);
-				SqlCommandBuilder cb = new SqlCommandBuilder(da);
 				SqlCommandBuilder.DeriveParameters((SqlCommand)command._command);
 				CopyCommand((SqlCommand)command._command, command);
 			}
 			else if (command.Connection.Type == DbConnectionTypes.Oracle)
 			{
-				OracleDataAdapter da = new OracleDataAdapter((OracleCommand)command._command);
-				OracleCommandBuilder cb = new OracleCommandBuilder(da);
 				OracleCommandBuilder.DeriveParameters((OracleCommand)command._command);
 				CopyCommand((OracleCommand)command._command, command);
 			}
 			else if (command.Connection.Type == DbConnectionTypes.DB2)
 			{
-				DB2DataAdapter da = new DB2DataAdapter((DB2Command)command._command);
-				DB2CommandBuilder cb = new DB2CommandBuilder(da);
 				DB2CommandBuilder.DeriveParameters((DB2Command)command._command);
 				CopyCommand((DB2Command)command._command, command);
 			}

@@ -116,7 +116,7 @@ namespace BRABEVIO.Database
 		{
 			try
 			{
-				DbConnectionTypes t = (DbConnectionTypes)Enum.Parse(typeof(DbConnectionTypes), type, true);
+				Enum.Parse(typeof(DbConnectionTypes), type, true);
 			}
 			catch
 			{
@@ -410,8 +410,7 @@ namespace BRABEVIO.Database
 			{
 				// An open connection is closed before the native connection is disposed. Disposing
 				// without ever setting ConnectionString throws, because _connection is null.
-				ConnectionState cs = this.State;
-				if (cs == System.Data.ConnectionState.Open)
+				if (this.State == ConnectionState.Open)
 				{
 					this.Close();
 				}
