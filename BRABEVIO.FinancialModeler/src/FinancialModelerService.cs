@@ -492,7 +492,7 @@ group by R.RateCode", codestring, accountclause);
 			DbDataReader results = DbHelper.ExecuteReader(ConnectionString,CommandType.Text,query,parameters);
 
 			while (results.Read()) {
-				codes.Add(new Rate(results.GetString(0).Trim(),results.GetString(1), results.IsDBNull(2)?(decimal)0:results.GetDecimal(2), !results.IsDBNull(3) && results.GetString(3).Equals("M"),results.IsDBNull(4)?0:results.GetDecimal(4)));
+				codes.Add(new Rate(results.GetString(0).Trim(),results.GetString(1), results.IsDBNull(2)?0:results.GetDecimal(2), !results.IsDBNull(3) && results.GetString(3).Equals("M"),results.IsDBNull(4)?0:results.GetDecimal(4)));
 			}
 
 			results.Close();
@@ -514,7 +514,7 @@ group by R.RateCode", codestring, accountclause);
 			DbDataReader results = DbHelper.ExecuteReader(ConnectionString,CommandType.Text,query);
 
 			while (results.Read()) {
-				codes.Add(new Rate(results.GetString(0).Trim(),results.GetString(1), results.IsDBNull(2)?(decimal)0:results.GetDecimal(2), !results.IsDBNull(3) && results.GetString(3).Equals("M")));
+				codes.Add(new Rate(results.GetString(0).Trim(),results.GetString(1), results.IsDBNull(2)?0:results.GetDecimal(2), !results.IsDBNull(3) && results.GetString(3).Equals("M")));
 			}
 
 			results.Close();
@@ -598,7 +598,7 @@ group by R.RateCode", codestring, accountclause);
 		public bool UpdateRates(string ratesString) 
 		{
 			bool success = false;
-			string[] temp = new string[2];
+			string[] rateParts = new string[2];
 			string updateQuery = "UPDATE BRABEVIORate SET RateValue = @rateValue WHERE RateTable = 'STANDARD' AND RateCode = @rateCode";
 			string[] rates = ratesString.Split(new char[] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
 			DbParameter[] parameters = new DbParameter[2]
@@ -617,9 +617,9 @@ group by R.RateCode", codestring, accountclause);
 
 				for (int i = 0;i < rates.Length;i++) 
 				{
-					temp = rates[i].Split('\t');
-					parameters[0].Value = temp[0];
-					parameters[1].Value = decimal.Parse(temp[1]);
+					rateParts = rates[i].Split('\t');
+					parameters[0].Value = rateParts[0];
+					parameters[1].Value = decimal.Parse(rateParts[1]);
 
 					int rows = DbHelper.ExecuteNonQuery(tran,CommandType.Text,updateQuery,parameters);
 
