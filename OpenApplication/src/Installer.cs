@@ -57,7 +57,7 @@ namespace OpenApplication
 						// The parent of the virtual directory entry is the site ROOT. Its Path
 						// "C:\inetpub\wwwroot" with vDir "App" gives
 						// "C:\inetpub\wwwroot\App\data".
-						path = string.Format("{0}\\{1}\\data", sPath.ToString(), vDir);
+						path = string.Format("{0}\\{1}\\data", sPath, vDir);
 						
 						break;
 					}
